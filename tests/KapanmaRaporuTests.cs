@@ -80,11 +80,14 @@ public class KapanmaRaporuTests : IDisposable
     }
 
     [Fact]
-    public void Sends_only_the_last_4000_bytes()
+    public void Sends_only_the_last_4000_bytes_with_the_SilentVault_version()
     {
+        string vault = Path.Combine(Paths.GameDir, "SilentVault.dll");
+        File.WriteAllBytes(vault, new byte[10]);
         File.WriteAllText(log, new string('a', 1000) + new string('b', 4000));
         KapanmaRaporu.Kontrol();
         Assert.Equal(new string('b', 4000), site.Posts[0]["metin"]);
+        Assert.Equal("sv " + File.GetLastWriteTime(vault).ToString("yyyy-MM-dd HH:mm") + " 10", site.Posts[0]["surum"]);
     }
 
     [Fact]
