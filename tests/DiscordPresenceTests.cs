@@ -45,18 +45,17 @@ public class DiscordPresenceTests
                 var w = new BinaryWriter(server);
                 try
                 {
-                    for (int i = 0; i < n; i++)
+                    for (int i = 0; ; i++)
                     {
                         int op = r.ReadInt32();
                         frames.Add((op, Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()))));
+                        if (i == n) break;
                         byte[] reply = Encoding.UTF8.GetBytes("{\"evt\":\"READY\"}");
                         w.Write(1);
                         w.Write(reply.Length);
                         w.Write(reply);
                         w.Flush();
                     }
-                    int last = r.ReadInt32();
-                    frames.Add((last, Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()))));
                 }
                 catch (EndOfStreamException) { }
             }
