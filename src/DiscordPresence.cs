@@ -52,11 +52,11 @@ internal static class DiscordPresence
         using var mutex = new System.Threading.Mutex(true, "MiveMexDiscord", out bool fresh);
         if (!fresh)
         {
-            DiscordPresence.Log("zaten calisan bir yardimci var, cikiliyor");
+            Log("zaten calisan bir yardimci var, cikiliyor");
             return;
         }
 
-        DiscordPresence.Log("basladi, uygulama " + Settings.DiscordAppId + ", oyun " + Settings.GameExe);
+        Log("basladi, uygulama " + Settings.DiscordAppId + ", oyun " + Settings.GameExe);
         string gameName = System.IO.Path.GetFileNameWithoutExtension(Settings.GameExe);
         // Taken once, so the activity's elapsed timer keeps counting from the helper's start even
         // after a reconnect sends the activity again.
@@ -73,7 +73,7 @@ internal static class DiscordPresence
                 // Matches by file name without extension, so any process with that name counts,
                 // not only one the launcher started.
                 bool running = System.Diagnostics.Process.GetProcessesByName(gameName).Length > 0;
-                if (running && !seen) DiscordPresence.Log("oyun bulundu");
+                if (running && !seen) Log("oyun bulundu");
                 if (running) seen = true;
                 else if (seen || DateTime.Now > deadline) break;
 
@@ -87,8 +87,8 @@ internal static class DiscordPresence
                         try { pipe?.Dispose(); } catch { }
                         pipe = Connect();
                         if (pipe == null)
-                            DiscordPresence.Log("Discord bulunamadi (discord-ipc-0..9 baglanamadi)");
-                        if (pipe != null && !DiscordPresence.SetActivity(pipe, start))
+                            Log("Discord bulunamadi (discord-ipc-0..9 baglanamadi)");
+                        if (pipe != null && !SetActivity(pipe, start))
                         {
                             // The session gave no answer: it is tried again later.
                             try { pipe.Dispose(); } catch { }
@@ -102,10 +102,10 @@ internal static class DiscordPresence
                 System.Threading.Thread.Sleep(5000);
             }
         }
-        catch (Exception ex) { DiscordPresence.Log("hata: " + ex.Message); }
+        catch (Exception ex) { Log("hata: " + ex.Message); }
         finally
         {
-            DiscordPresence.Log("bitti (oyun kapandi ya da hic acilmadi)");
+            Log("bitti (oyun kapandi ya da hic acilmadi)");
             // A last upload after the game has closed picks up log lines written at shutdown.
             KapanmaRaporu.Kontrol();
             try { pipe?.Dispose(); } catch { }
@@ -131,7 +131,7 @@ internal static class DiscordPresence
                 // Handshake, opcode 0: a clean session that answers READY.
                 Write(pipe, 0, "{\"v\":1,\"client_id\":\"" + Settings.DiscordAppId + "\"}");
                 string? ready = Read(pipe);
-                DiscordPresence.Log("discord-ipc-" + i + " baglandi, cevap: " + DiscordPresence.Kisa(ready));
+                Log("discord-ipc-" + i + " baglandi, cevap: " + Kisa(ready));
                 // Read gives null when the pipe closes or the header is bad; the next index is
                 // then tried.
                 if (ready == null) { pipe.Dispose(); continue; }
@@ -140,7 +140,7 @@ internal static class DiscordPresence
             catch (Exception ex)
             {
                 // TimeoutException is the normal "nobody" outcome — not a line.
-                if (ex is not TimeoutException) DiscordPresence.Log("discord-ipc-" + i + " hata: " + ex.Message);
+                if (ex is not TimeoutException) Log("discord-ipc-" + i + " hata: " + ex.Message);
                 try { pipe?.Dispose(); } catch { }
             }
         }
@@ -171,10 +171,10 @@ internal static class DiscordPresence
             // that the session still answers; its content is logged, not checked.
             Write(p, 1, json);
             string? ok = Read(p);
-            DiscordPresence.Log("SET_ACTIVITY cevap: " + DiscordPresence.Kisa(ok));
+            Log("SET_ACTIVITY cevap: " + Kisa(ok));
             return ok != null; // no answer: the session is gone
         }
-        catch (Exception ex) { DiscordPresence.Log("SET_ACTIVITY hata: " + ex.Message); return false; }
+        catch (Exception ex) { Log("SET_ACTIVITY hata: " + ex.Message); return false; }
     }
 
 
