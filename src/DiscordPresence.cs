@@ -60,7 +60,7 @@ internal static class DiscordPresence
         string gameName = System.IO.Path.GetFileNameWithoutExtension(Settings.GameExe);
         // Taken once, so the activity's elapsed timer keeps counting from the helper's start even
         // after a reconnect sends the activity again.
-        long start = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        long start = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // The game has two minutes to appear; once it has been seen, only its exit ends the loop.
         DateTime deadline = DateTime.Now.AddMinutes(2);
         bool seen = false;
